@@ -3,7 +3,8 @@ namespace TVChannelStudio.App.Models;
 public enum MovieLoopPhase
 {
     Movie,
-    Waiting
+    Waiting,
+    MoviePlayback = Movie
 }
 
 public sealed class MovieLoopRuntimePlan

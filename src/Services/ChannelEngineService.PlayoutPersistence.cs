@@ -77,7 +77,26 @@ public sealed partial class ChannelEngineService
             || line.Contains("out_time", StringComparison.OrdinalIgnoreCase);
     }
 
+    /// <summary>
+    /// True once the program runs as a WPF application. The engine's own tests run it without WPF,
+    /// where the WPF assemblies cannot even be loaded.
+    /// </summary>
+    private static bool WpfLoaded =>
+        AppDomain.CurrentDomain.GetAssemblies().Any(assembly => assembly.GetName().Name == "PresentationFramework");
+
     private static Task RunOnUiAsync(Action action)
+    {
+        if (!WpfLoaded)
+        {
+            action();
+            return Task.CompletedTask;
+        }
+
+        return RunOnDispatcherAsync(action);
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static Task RunOnDispatcherAsync(Action action)
     {
         // Without a WPF dispatcher the action runs directly on the calling thread.
         var dispatcher = Application.Current?.Dispatcher;

@@ -61,21 +61,24 @@ public sealed class ConfidenceMonitorService : IDisposable
         // The previous run's values are dropped, and the placeholder warning stays until parsed
         // lines replace it.
         lock (_sync) _metrics = new ConfidenceMetrics { Warning = "Connecting to confidence monitor" };
-        // A backslash goes before each double quote, so the quote is read as part of the -i value
-        // instead of closing it.
-        var safeInput = inputUrl.Replace("\"", "\\\"");
-        // Video: 5 fps, 640 wide, frozen if nearly unchanged (-55dB) for 4 s. Audio: astats resets
-        // every 12 frames, ametadata=print logs per-channel keys, silence is below -50dB for 6 s.
-        // The null muxer writes to NUL.
-        var args = "-hide_banner -stats_period 1 -loglevel info -i \"" + safeInput + "\" " +
-            "-filter_complex \"[0:v]fps=5,scale=640:-2:flags=fast_bilinear,freezedetect=n=-55dB:d=4[v];[0:a]astats=metadata=1:reset=12,ametadata=print,silencedetect=noise=-50dB:d=6[a]\" " +
-            "-map \"[v]\" -map \"[a]\" -f null NUL";
+        // Each argument is passed on its own, so quotes or spaces in the input URL need no
+        // escaping. Video: 5 fps, 640 wide, frozen if nearly unchanged (-55dB) for 4 s. Audio:
+        // astats resets every 12 frames, ametadata=print logs per-channel keys, silence is below
+        // -50dB for 6 s. The null muxer writes to NUL.
+        var startInfo = new ProcessStartInfo(ffmpegPath)
+        {
+            UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true, CreateNoWindow = true
+        };
+        foreach (var argument in new[]
+        {
+            "-hide_banner", "-stats_period", "1", "-loglevel", "info", "-i", inputUrl,
+            "-filter_complex", "[0:v]fps=5,scale=640:-2:flags=fast_bilinear,freezedetect=n=-55dB:d=4[v];[0:a]astats=metadata=1:reset=12,ametadata=print,silencedetect=noise=-50dB:d=6[a]",
+            "-map", "[v]", "-map", "[a]", "-f", "null", "NUL"
+        })
+            startInfo.ArgumentList.Add(argument);
         var process = new Process
         {
-            StartInfo = new ProcessStartInfo(ffmpegPath, args)
-            {
-                UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true, CreateNoWindow = true
-            },
+            StartInfo = startInfo,
             EnableRaisingEvents = true
         };
         process.ErrorDataReceived += (_, e) => { if (!string.IsNullOrWhiteSpace(e.Data)) ParseLine(e.Data); };

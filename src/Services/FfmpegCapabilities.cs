@@ -1,10 +1,7 @@
-/*
- * Probe result per vendor: whether its encoder passed a test encode, and a status or error
- * message.
- */
 namespace TVChannelStudio.App.Services;
 
 public sealed record FfmpegCapabilities(
+    bool CpuH264,
     bool NvidiaNvenc,
     bool IntelQsv,
     bool AmdAmf,

@@ -65,7 +65,7 @@ public sealed class FfmpegService
     /// </summary>
     public Task<FfmpegCapabilities> GetCapabilitiesAsync(string path, bool hevc = false) =>
         string.IsNullOrWhiteSpace(path) || !File.Exists(path)
-            ? Task.FromResult(new FfmpegCapabilities(false, false, false, "FFmpeg not found.", "FFmpeg not found.", "FFmpeg not found."))
+            ? Task.FromResult(new FfmpegCapabilities(false, false, false, false, "FFmpeg not found.", "FFmpeg not found.", "FFmpeg not found."))
             : CapabilityCache.GetOrAdd(
                 Path.GetFullPath(path) + (hevc ? "|hevc" : "|h264"),
                 static (cacheKey, state) => new Lazy<Task<FfmpegCapabilities>>(() => state.self.ProbeCapabilitiesAsync(state.path, state.hevc)),
@@ -112,7 +112,7 @@ public sealed class FfmpegService
             Supported(family + "_nvenc", "-preset p4"),
             Supported(family + "_qsv"),
             Supported(family + "_amf"));
-        return new FfmpegCapabilities(results[0].Item1, results[1].Item1, results[2].Item1, results[0].Item2, results[1].Item2, results[2].Item2);
+        return new FfmpegCapabilities(encoderText.Contains("libx264", StringComparison.OrdinalIgnoreCase), results[0].Item1, results[1].Item1, results[2].Item1, results[0].Item2, results[1].Item2, results[2].Item2);
     }
 
     private async Task<(bool Ok, string Message)> TestEncoderAsync(string path, string encoderOptions)

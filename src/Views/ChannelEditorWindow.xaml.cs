@@ -1,6 +1,7 @@
 using Microsoft.Win32;
 using System.Collections;
 using System.Runtime.InteropServices;
+using System.IO;
 using TVChannelStudio.App.Models;
 using TVChannelStudio.App.Services;
 using System.Windows;

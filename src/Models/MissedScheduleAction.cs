@@ -1,0 +1,8 @@
+namespace TVChannelStudio.App.Models;
+
+public enum MissedScheduleAction
+{
+    Skip,
+    PlayLate,
+    Resume
+}

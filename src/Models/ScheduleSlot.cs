@@ -1,0 +1,3 @@
+namespace TVChannelStudio.App.Models;
+
+public sealed record ScheduleSlot(ScheduleItem Item, DateTime Start, DateTime End);

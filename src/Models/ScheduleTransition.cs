@@ -1,0 +1,7 @@
+namespace TVChannelStudio.App.Models;
+
+public enum ScheduleTransition
+{
+    Interrupt,
+    AfterCurrent
+}
