@@ -105,7 +105,8 @@ public sealed class LoggingService
         {
             Directory.CreateDirectory(LogDirectory);
             var safeChannel = SafeChannelName(channel);
-            var files = Directory.GetFiles(LogDirectory, safeChannel + "-*.log*")
+            // Exactly eight characters of date, so channel News does not read News-Extra's files.
+            var files = Directory.GetFiles(LogDirectory, safeChannel + "-????????.log*")
                 .OrderByDescending(File.GetLastWriteTime)
                 .Take(10);
             return ReadFiles(files, maxChars);

@@ -587,6 +587,19 @@ public partial class ChannelEditorWindow : Window
     }
 
 
+    /// <summary>
+    /// Set by the caller; the Movie loop and Schedule navigation buttons call them with this window as
+    /// owner instead of showing the in-editor tabs.
+    /// </summary>
+    public Action<Window>? OpenAutomation { get; init; }
+    public Action<Window>? OpenSchedule { get; init; }
+
+    public void OpenLogoTab()
+    {
+        EditorTabs.SelectedIndex = 2;
+        foreach (var radio in FindLogicalDescendants<RadioButton>(this)) radio.IsChecked = Equals(radio.Tag, "2");
+    }
+
     public ChannelEditorWindow(Channel channel)
     {
         _channel = channel ?? throw new ArgumentNullException(nameof(channel));
@@ -744,6 +757,8 @@ public partial class ChannelEditorWindow : Window
     {
         if (sender is RadioButton { Tag: { } tag } && int.TryParse(tag.ToString(), out var index))
         {
+            var open = index == 4 ? OpenAutomation : index == 5 ? OpenSchedule : null;
+            if (open is not null) { open(this); return; }
             EditorTabs.SelectedIndex = index;
         }
     }

@@ -34,9 +34,11 @@ public partial class MainWindow : Window
         if (e.Key == Key.Delete) { RemovePlaylistItem_Click(sender, e); e.Handled = true; return; }
         if (e.Key == Key.D && Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
         { DuplicatePlaylist_Click(sender, e); e.Handled = true; return; }
-        if (e.Key == Key.Up && Keyboard.Modifiers.HasFlag(ModifierKeys.Alt))
+        // With Alt held, WPF reports Key.System and the real key in SystemKey.
+        var key = e.Key == Key.System ? e.SystemKey : e.Key;
+        if (key == Key.Up && Keyboard.Modifiers.HasFlag(ModifierKeys.Alt))
         { MovePlaylistUp_Click(sender, e); e.Handled = true; return; }
-        if (e.Key == Key.Down && Keyboard.Modifiers.HasFlag(ModifierKeys.Alt))
+        if (key == Key.Down && Keyboard.Modifiers.HasFlag(ModifierKeys.Alt))
         { MovePlaylistDown_Click(sender, e); e.Handled = true; }
     }
 

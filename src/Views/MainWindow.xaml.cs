@@ -30,6 +30,61 @@ public partial class MainWindow : Window
     /// StartAsync, StopAsync and StopAllAsync change.
     /// </summary>
     private readonly ChannelEngineService _engine;
+    private readonly MainViewModel _viewModel = new();
+    private readonly LoggingService _logs = new();
+    private readonly AppSettingsService _settingsService;
+    private readonly LicenseService _licenseService;
+    private readonly ConfidenceMonitorService _confidenceMonitor = new();
+    private readonly NvidiaGpuService _gpuService = new();
+    private readonly WindowsGpuCounterService _windowsGpu = new();
+    private readonly SystemPerformanceService _systemPerformanceService = new();
+    private readonly FfprobeService _ffprobeService = new();
+    private readonly FfmpegService _ffmpegService = new();
+    private readonly SchedulerService _scheduler = new();
+    private readonly DispatcherTimer _workspaceTimer = new() { Interval = TimeSpan.FromSeconds(1) };
+    private readonly DispatcherTimer _confidenceUiTimer = new() { Interval = TimeSpan.FromMilliseconds(250) };
+    private readonly DispatcherTimer _licenseValidationTimer = new() { Interval = TimeSpan.FromMinutes(30) };
+    private readonly CancellationTokenSource _scheduleLifetime = new();
+    private readonly HashSet<Guid> _startingChannels = [];
+    private readonly HashSet<Guid> _stopRequested = [];
+    private readonly HashSet<Guid> _programScheduleDispatch = [];
+    private readonly ConcurrentDictionary<Guid, DateTime> _channelStartedUtc = new();
+    private readonly ConcurrentDictionary<Guid, int> _restartAttempts = new();
+    private readonly ConcurrentDictionary<Guid, CancellationTokenSource> _restartInProgress = new();
+    private readonly Dictionary<Guid, System.Diagnostics.Process> _streamPreviewProcesses = new();
+    private readonly Dictionary<Guid, PreviewPlayerWindow> _previewWindows = new();
+    private readonly Dictionary<Guid, CancellationTokenSource> _thumbnailRequests = new();
+    private AppSettings _settings = new();
+    private Guid? _confidenceChannelId;
+    private string _healthAudioMode = "WAITING";
+    private double _vuLeftDisplayed = -60d;
+    private double _vuRightDisplayed = -60d;
+    private long _workspaceTicks;
+    private Point _playlistDragStart;
+    private string? _inlinePreviewPath;
+    private bool _manualClosing, _shutdownCompleted, _deletingChannel, _savingShuffle, _channelTestRunning;
+    private bool _schedulerCheckInProgress, _runtimeLicenseCheckInProgress, _syncingPlaylistStartControls, _updatingConfidenceCheck;
+
+    /// <summary>
+    /// App hands over the licence service whose check has passed and the settings service. The
+    /// engine's events are marshalled to the UI thread: a channel that exits with an error is
+    /// restarted when AutoRestart is on, and a finished scheduled program is recorded as handled.
+    /// </summary>
+    public MainWindow(LicenseService licenseService, AppSettingsService settingsService)
+    {
+        _licenseService = licenseService;
+        _settingsService = settingsService;
+        _engine = new ChannelEngineService(_logs);
+        InitializeComponent();
+        LocalizationService.Apply(this);
+        DataContext = _viewModel;
+        _workspaceTimer.Tick += WorkspaceTimer_Tick;
+        _confidenceUiTimer.Tick += (_, _) => UpdateConfidenceMonitor();
+        _licenseValidationTimer.Tick += RuntimeLicenseValidationTimer_Tick;
+        _engine.ChannelExited += (channel, error) => Dispatcher.InvokeAsync(() => RestartAfterExitAsync(channel, error));
+        _engine.ScheduledItemFinished += (channel, item) => Dispatcher.InvokeAsync(() => FinishProgramRunAsync(channel, item));
+        _engine.CurrentItemChanged += _ => Dispatcher.InvokeAsync(() => { RecalculateSchedule(); UpdateWorkspaceState(); });
+    }
 
     /// <summary>
     /// The order matters: _settings must be loaded before TryStart and ResolveFfprobePath read it,
@@ -119,7 +174,7 @@ public partial class MainWindow : Window
     /// A pending PlannedStart is cleared and saved only when the manual start succeeds, so a failed
     /// start keeps its planned time.
     /// </summary>
-    private async void StartChannel_Click(object sender, RoutedEventArgs e) { var channel=_viewModel.SelectedChannel;if(channel==null){MessageBox.Show("Select a channel first.","Channel Control Center",MessageBoxButton.OK,MessageBoxImage.Information);return;} if(_engine.IsRunning(channel.Id)){MessageBox.Show("This channel is already running.","Channel Control Center",MessageBoxButton.OK,MessageBoxImage.Information);return;}if(await TryStart(channel)&&channel.PlannedStart.HasValue){channel.PlannedStart=null;await _viewModel.SaveAsync();UpdateStudioScheduleStatus(channel);} }
+    private async void StartChannel_Click(object sender, RoutedEventArgs e) { var channel=_viewModel.SelectedChannel;if(channel==null){MessageBox.Show("Select a channel first.","Channel Control Center",MessageBoxButton.OK,MessageBoxImage.Information);return;} if(_engine.IsRunning(channel.Id)){MessageBox.Show("This channel is already running.","Channel Control Center",MessageBoxButton.OK,MessageBoxImage.Information);return;}var choice=new StartChannelWindow(channel.Name){Owner=this};if(choice.ShowDialog()!=true)return;if(!await TryStart(channel))return;if(channel.PlannedStart.HasValue){channel.PlannedStart=null;await _viewModel.SaveAsync();UpdateStudioScheduleStatus(channel);}if(choice.StartWithPreview)OpenPreview(channel,null); }
     /// <summary>
     /// Checks come before any state changes. Enabled movie automation must validate. Otherwise,
     /// with no scheduled item and an empty playlist, the emergency fallback must be enabled and its
@@ -273,7 +328,7 @@ public partial class MainWindow : Window
         {MessageBox.Show(this,"Zaustavi kanal pre brisanja. Ako se upravo pokreće ili prelazi na zakazani sadržaj, sačekaj da se prelaz završi.","Brisanje kanala",MessageBoxButton.OK,MessageBoxImage.Information);return;}
         _deletingChannel=true;DeleteChannelButton.IsEnabled=false;
         // The preview and player window are closed only after the view model deletion succeeds.
-        try{await _viewModel.DeleteChannelAsync(channel);CloseStreamPreview(channel.Id);if(_previewWindows.TryGetValue(channel.Id,out var playerWindow))playerWindow.Close();}
+        try{await _viewModel.DeleteSelectedAsync();CloseStreamPreview(channel.Id);if(_previewWindows.TryGetValue(channel.Id,out var playerWindow))playerWindow.Close();}
         catch(Exception exception){MessageBox.Show(this,"Kanal nije mogao da se obriše.\n"+exception.Message,"Brisanje kanala",MessageBoxButton.OK,MessageBoxImage.Error);}
         finally{_deletingChannel=false;UpdateWorkspaceState();}
     }
@@ -319,5 +374,244 @@ public partial class MainWindow : Window
         if(!string.IsNullOrWhiteSpace(_settings.FfprobePath)&&File.Exists(_settings.FfprobePath))return _settings.FfprobePath;
         var sibling=Path.Combine(Path.GetDirectoryName(_settings.FfmpegPath)??string.Empty,"ffprobe.exe");
         return File.Exists(sibling)?sibling:BundledFfmpegPaths.FfprobePath;
+    }
+
+    /// <summary>
+    /// Nothing in this version records channels to resume, so only the settings decide what
+    /// starts at load.
+    /// </summary>
+    private static HashSet<int> ConsumeStudioResumePorts() => [];
+
+    /// <summary>
+    /// Waits longer after each failed attempt (2 s, 4 s … up to 30 s); a stop, delete or close
+    /// cancels the wait through _restartInProgress. TryStart clears the attempt count on success.
+    /// </summary>
+    private async Task RestartAfterExitAsync(Channel channel, Exception error)
+    {
+        _channelStartedUtc.TryRemove(channel.Id, out _);
+        CloseStreamPreview(channel.Id);
+        if (_manualClosing || !channel.AutoRestart || !_viewModel.Channels.Contains(channel)) { UpdateWorkspaceState(); return; }
+        var attempt = _restartAttempts.AddOrUpdate(channel.Id, 1, (_, count) => count + 1);
+        using var restart = new CancellationTokenSource();
+        _restartInProgress[channel.Id] = restart;
+        try
+        {
+            channel.Status = "Restarting";
+            UpdateWorkspaceState();
+            await _logs.WriteAsync(channel.Name, $"AUTO RESTART {attempt}: {error.Message}");
+            await Task.Delay(TimeSpan.FromSeconds(Math.Min(30, 2 * attempt)), restart.Token);
+            _restartInProgress.TryRemove(channel.Id, out _);
+            if (!await TryStart(channel, false)) channel.Status = "Restart failed";
+        }
+        catch (OperationCanceledException) { }
+        finally { _restartInProgress.TryRemove(channel.Id, out _); UpdateWorkspaceState(); }
+    }
+
+    /// <summary>
+    /// Starts at most one due program per channel at a time. A program set to play after the
+    /// current item waits until the running item has under two seconds left. The program
+    /// interrupts the playlist through TryStart, which returns to the playlist when it ends.
+    /// </summary>
+    private void DispatchProgramSchedule(Channel channel, DateTime now)
+    {
+        if (_programScheduleDispatch.Contains(channel.Id) || _startingChannels.Contains(channel.Id) || channel.MovieAutomation.Enabled || _scheduleLifetime.IsCancellationRequested) return;
+        var due = _scheduler.GetDue(channel, now).FirstOrDefault();
+        if (due is null) return;
+        var running = _engine.IsRunning(channel.Id);
+        if (running && due.Item.Transition == ScheduleTransition.AfterCurrent &&
+            !(TimeSpan.TryParse(channel.RemainingTime, out var remaining) && remaining < TimeSpan.FromSeconds(2)))
+        { _scheduler.MarkFailed(due); return; }
+        _programScheduleDispatch.Add(channel.Id);
+        _ = RunProgramAsync();
+
+        async Task RunProgramAsync()
+        {
+            try
+            {
+                due.Item.ActiveOccurrence = due.Occurrence;
+                await _viewModel.SaveAsync();
+                await _logs.WriteAsync(channel.Name, $"SCHEDULED PROGRAM: {due.Item.Title} ({due.Occurrence:dd.MM.yyyy HH:mm})");
+                var program = new PlaylistItem { FilePath = due.Item.FilePath, Duration = due.Item.Duration, ProgressText = "ON AIR" };
+                if (await TryStart(channel, false, program, running)) { _scheduler.MarkCompleted(due); return; }
+                due.Item.ActiveOccurrence = null;
+                _scheduler.MarkFailed(due);
+                await _viewModel.SaveAsync();
+                await _logs.WriteAsync(channel.Name, $"SCHEDULED PROGRAM FAILED: {due.Item.Title}");
+            }
+            catch (Exception ex) { _scheduler.MarkFailed(due); await SafeApplicationLogAsync($"PROGRAM SCHEDULE ERROR: {ex}"); }
+            finally { _programScheduleDispatch.Remove(channel.Id); UpdateWorkspaceState(); }
+        }
+    }
+
+    private async Task FinishProgramRunAsync(Channel channel, PlaylistItem program)
+    {
+        var item = channel.Schedule.FirstOrDefault(item => item.ActiveOccurrence is not null && item.FilePath == program.FilePath);
+        if (item is null) return;
+        item.LastHandledOccurrence = item.ActiveOccurrence;
+        item.ActiveOccurrence = null;
+        await _viewModel.SaveAsync();
+        await _logs.WriteAsync(channel.Name, $"SCHEDULED PROGRAM FINISHED: {item.Title}");
+    }
+
+    /// <summary>
+    /// A program on air when the channel is stopped or restarted by hand is recorded as handled,
+    /// so it does not start again.
+    /// </summary>
+    private async Task InterruptProgramScheduleAsync(Channel channel, string reason)
+    {
+        var active = channel.Schedule.Where(item => item.ActiveOccurrence is not null).ToList();
+        if (active.Count == 0) return;
+        foreach (var item in active)
+        {
+            item.LastHandledOccurrence = item.ActiveOccurrence;
+            item.ActiveOccurrence = null;
+            await _logs.WriteAsync(channel.Name, $"SCHEDULED PROGRAM INTERRUPTED: {item.Title} ({reason})");
+        }
+        await _viewModel.SaveAsync();
+    }
+
+    /// <summary>
+    /// A program left on air by the last run stays active only while it may still resume;
+    /// otherwise it is recorded as handled.
+    /// </summary>
+    private async Task ClearExpiredProgramRunsAsync()
+    {
+        var now = DateTime.Now;
+        var expired = _viewModel.Channels.SelectMany(channel => channel.Schedule)
+            .Where(item => item.ActiveOccurrence is DateTime start && !(item.WhenMissed == MissedScheduleAction.Resume && start + item.Duration > now)).ToList();
+        foreach (var item in expired) { item.LastHandledOccurrence = item.ActiveOccurrence; item.ActiveOccurrence = null; }
+        if (expired.Count > 0) await _viewModel.SaveAsync();
+    }
+
+    /// <summary>
+    /// Each channel's port server follows its saved port and the current pull token; a running
+    /// channel whose port changed is moved to the new port.
+    /// </summary>
+    private Task SyncChannelPortListenersAsync()
+    {
+        foreach (var channel in _viewModel.Channels.Where(channel => _engine.IsRunning(channel.Id)))
+        {
+            ChannelPortServerService.Stop(channel.Id);
+            if (!ChannelPortServerService.TryStart(channel.Id, channel.NetworkPort, _settings.IptvPullToken, channel.Name))
+                _ = _logs.WriteAsync(channel.Name, "PORT SERVER ERROR: " + ChannelPortServerService.GetLastError(channel.Id));
+        }
+        return Task.CompletedTask;
+    }
+
+    private void CloseStreamPreview(Guid channelId)
+    {
+        if (!_streamPreviewProcesses.Remove(channelId, out var process)) return;
+        try { if (!process.HasExited) process.Kill(true); } catch { }
+        process.Dispose();
+    }
+
+    private static bool IsConfiguredMovieAutomation(Channel? channel) => channel?.MovieAutomation?.Enabled == true;
+
+    private static bool IsPlayableMovieAutomation(Channel? channel, out string? error)
+    {
+        error = IsConfiguredMovieAutomation(channel) ? MovieAutomationService.Validate(channel!.MovieAutomation) : "Movie automation is off.";
+        return error is null;
+    }
+
+    private void OpenChannelAutomation(Channel channel, Window owner)
+    {
+        channel.EnsureMovieAutomation();
+        new MovieLoopWindow(channel, () => _engine.IsRunning(channel.Id), SaveEdited, () => OpenChannelSchedule(channel, owner)) { Owner = owner }.ShowDialog();
+        UpdateWorkspaceState();
+    }
+
+    private void OpenChannelSchedule(Channel channel, Window owner)
+    {
+        new ChannelScheduleWindow(channel, SaveEdited, () => OpenChannelAutomation(channel, owner)) { Owner = owner }.ShowDialog();
+        UpdateWorkspaceState();
+    }
+
+    /// <summary>
+    /// Files are added in the order given, probed one at a time and saved once at the end; files
+    /// of other types are skipped.
+    /// </summary>
+    private async Task AddStudioFilesAsync(Channel channel, IEnumerable<string> files)
+    {
+        var items = new PlaylistService().CreateFromFiles(files.Where(file => PlaylistExtensions.Contains(Path.GetExtension(file))));
+        foreach (var item in items)
+        {
+            item.MediaInfo = "Checking...";
+            channel.Playlist.Add(item);
+        }
+        Renumber(channel);
+        foreach (var item in items) await ProbePlaylistItemAsync(item);
+        RecalculateSchedule();
+        await _viewModel.SaveAsync();
+        UpdateWorkspaceState();
+        UpdatePlaylistSummary();
+    }
+
+    /// <summary>
+    /// Decodes the first seconds of the file; a decoder failure marks the item as ERROR.
+    /// </summary>
+    private async Task CheckMediaSampleAsync(PlaylistItem item)
+    {
+        using var process = _ffmpegService.Start(_settings.FfmpegPath, $"-hide_banner -v error -t 3 -i \"{item.FilePath}\" -f null -");
+        var errors = await process.StandardError.ReadToEndAsync();
+        await process.WaitForExitAsync();
+        if (process.ExitCode == 0) return;
+        item.MediaInfo = "DECODE ERROR";
+        item.ValidationStatus = "ERROR";
+        item.ValidationDetail = errors.Trim().Split('\n').LastOrDefault() ?? "The file could not be decoded.";
+    }
+
+    private void UpdateStudioScheduleStatus(Channel? channel)
+    {
+        if (ReferenceEquals(channel, _viewModel.SelectedChannel)) UpdateWorkspaceState();
+    }
+
+    private void RefreshStudioDashboard()
+    {
+        _viewModel.SystemStatus = $"{_viewModel.ActiveChannels} / {_viewModel.Channels.Count} on air";
+        _viewModel.Refresh();
+    }
+
+    private void RefreshStudioPlaylistState(Channel channel)
+    {
+        if (ReferenceEquals(channel, _viewModel.SelectedChannel)) UpdatePlaylistSummary();
+    }
+
+    /// <summary>
+    /// A channel with movie automation shows its movie and next start where the playlist would be.
+    /// </summary>
+    private void UpdateMovieAutomationHome(Channel? channel, bool isRunning)
+    {
+        if (!IsConfiguredMovieAutomation(channel)) return;
+        var settings = channel!.MovieAutomation;
+        EmptyPlaylistPanel.Visibility = Visibility.Visible;
+        EmptyPlaylistTitleText.Text = "Movie automation · " + MovieAutomationService.DisplayTitle(settings);
+        EmptyPlaylistMessageText.Text = isRunning ? channel.CurrentVideo
+            : MovieAutomationService.Validate(settings) ?? "Next start " + MovieAutomationService.GetNextMovieStart(settings, DateTime.Now).ToString("dd.MM.yyyy HH:mm:ss");
+    }
+
+    /// <summary>
+    /// Shows a still frame of the selected playlist item, or of the first one; the frame is made
+    /// again only when that file changes.
+    /// </summary>
+    private async void RefreshInlinePreview()
+    {
+        var item = _viewModel.SelectedPlaylistItem ?? _viewModel.SelectedChannel?.Playlist.FirstOrDefault();
+        if (item?.FilePath == _inlinePreviewPath) return;
+        StopInlinePreview();
+        _inlinePreviewPath = item?.FilePath;
+        if (item is null || !File.Exists(item.FilePath)) return;
+        var request = new CancellationTokenSource();
+        _thumbnailRequests[item.Id] = request;
+        var frame = await MovieAutomationService.CreatePreviewFrameAsync(_settings.FfmpegPath, item.FilePath, item.Duration);
+        _thumbnailRequests.Remove(item.Id);
+        if (!request.IsCancellationRequested && frame is not null) InlinePreviewImage.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(frame));
+    }
+
+    private void StopInlinePreview()
+    {
+        foreach (var request in _thumbnailRequests.Values) request.Cancel();
+        _thumbnailRequests.Clear();
+        InlinePreviewImage.Source = null;
+        _inlinePreviewPath = null;
     }
 }

@@ -119,6 +119,8 @@ public partial class NewChannelWindow : Window
         LocalizationService.Apply(this);
     }
 
+    public NewChannelWindow(string suggestedName) : this() => ChannelNameTextBox.Text = suggestedName;
+
     private void Cancel_Click(object sender, RoutedEventArgs e) => DialogResult = false;
 
     private void Create_Click(object sender, RoutedEventArgs e)
