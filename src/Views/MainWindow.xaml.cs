@@ -374,7 +374,7 @@ public partial class MainWindow : Window
         {MessageBox.Show(this,"Zaustavi kanal pre brisanja. Ako se upravo pokreće ili prelazi na zakazani sadržaj, sačekaj da se prelaz završi.","Brisanje kanala",MessageBoxButton.OK,MessageBoxImage.Information);return;}
         _deletingChannel=true;DeleteChannelButton.IsEnabled=false;
         // The preview and player window are closed only after the view model deletion succeeds.
-        try{await _viewModel.DeleteSelectedAsync();CloseStreamPreview(channel.Id);if(_previewWindows.TryGetValue(channel.Id,out var playerWindow))playerWindow.Close();}
+        try{await _viewModel.DeleteSelectedAsync();ChannelPortServerService.Stop(channel.Id);CloseStreamPreview(channel.Id);if(_previewWindows.TryGetValue(channel.Id,out var playerWindow))playerWindow.Close();}
         catch(Exception exception){MessageBox.Show(this,"Kanal nije mogao da se obriše.\n"+exception.Message,"Brisanje kanala",MessageBoxButton.OK,MessageBoxImage.Error);}
         finally{_deletingChannel=false;UpdateWorkspaceState();}
     }
@@ -530,14 +530,13 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Each channel's port server follows its saved port and the current pull token; a running
-    /// channel whose port changed is moved to the new port.
+    /// Each channel's port server follows its saved port and the current pull token (TryStart
+    /// rebinds only on a change), as the channel editor and the new channel window start it.
     /// </summary>
     private Task SyncChannelPortListenersAsync()
     {
-        foreach (var channel in _viewModel.Channels.Where(channel => _engine.IsRunning(channel.Id)))
+        foreach (var channel in _viewModel.Channels)
         {
-            ChannelPortServerService.Stop(channel.Id);
             if (!ChannelPortServerService.TryStart(channel.Id, channel.NetworkPort, _settings.IptvPullToken, channel.Name))
                 _ = _logs.WriteAsync(channel.Name, "PORT SERVER ERROR: " + ChannelPortServerService.GetLastError(channel.Id));
         }
