@@ -18,9 +18,11 @@ public sealed class ConfidenceMonitorService : IDisposable
 {
     /// <summary>
     /// Captures width, height and frame rate from a stream description such as "Video: h264 ...,
-    /// 1920x1080, ..., 25 fps", taking the first size and the first fps value on the line.
+    /// 1920x1080, ..., 25 fps", taking the first size and the first fps value on the line. The
+    /// analyzer's own output stream (wrapped_avframe, thinned to 5 fps and 640 wide) is skipped, so
+    /// the values are those of the channel's stream.
     /// </summary>
-    private static readonly Regex VideoRegex = new("Video:.*?(\\d{2,5})x(\\d{2,5}).*?(\\d+(?:\\.\\d+)?) fps", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    private static readonly Regex VideoRegex = new("Video:(?!\\s*wrapped_avframe).*?(\\d{2,5})x(\\d{2,5}).*?(\\d+(?:\\.\\d+)?) fps", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex BitrateRegex = new("bitrate:\\s*(\\d+(?:\\.\\d+)?)kbits/s", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     /// <summary>
     /// "fps=" appears in the periodic progress lines that -stats_period 1 asks for, so a match
