@@ -74,33 +74,44 @@ public sealed partial class ChannelEngineService
         }
         finally
         {
-            // Cleanup always stops the process and removes the loop's entries. Status and the
-            // ChannelExited event are left to StopAsync when the stop was manual.
-            await StopCurrentProcessAsync(channel.Id);
-            if (_cancellations.TryRemove(channel.Id, out var cancellation))
-            {
-                cancellation.Dispose();
-            }
+            await EndLoopAsync(channel, terminalError,
+                () => channel.CurrentVideo = terminalError is null ? "Movie automation stopped" : "Movie automation error");
+        }
+    }
 
-            _playoutTasks.TryRemove(channel.Id, out _);
-            var manuallyStopped = false;
-            lock (_stopLock)
-            {
-                manuallyStopped = _manualStops.Contains(channel.Id);
-            }
-            if (!manuallyStopped)
-            {
-                await RunOnUiAsync(() =>
-                {
-                    channel.Status = terminalError is null ? "Stopped" : "Playout Error";
-                    channel.CurrentVideo = terminalError is null ? "Movie automation stopped" : "Movie automation error";
-                    channel.RemainingTime = "00:00:00";
-                });
+    /// <summary>
+    /// Cleanup shared by the playlist and movie automation loops: it always stops the process and
+    /// removes the loop's entries. Status, showEnded and the ChannelExited event are left to
+    /// StopAsync when the stop was manual.
+    /// </summary>
+    private async Task EndLoopAsync(Channel channel, Exception? terminalError, Action showEnded)
+    {
+        await StopCurrentProcessAsync(channel.Id);
+        _bufferedOutputs.TryRemove(channel.Id, out _);
+        _onAirItems.TryRemove(channel.Id, out _);
+        if (_cancellations.TryRemove(channel.Id, out var cancellation))
+        {
+            cancellation.Dispose();
+        }
 
-                if (terminalError is not null)
-                {
-                    ChannelExited?.Invoke(channel, terminalError);
-                }
+        _playoutTasks.TryRemove(channel.Id, out _);
+        var manuallyStopped = false;
+        lock (_stopLock)
+        {
+            manuallyStopped = _manualStops.Contains(channel.Id);
+        }
+        if (!manuallyStopped)
+        {
+            await RunOnUiAsync(() =>
+            {
+                showEnded();
+                channel.Status = terminalError is null ? "Stopped" : "Playout Error";
+                channel.RemainingTime = "00:00:00";
+            });
+
+            if (terminalError is not null)
+            {
+                ChannelExited?.Invoke(channel, terminalError);
             }
         }
     }

@@ -118,7 +118,7 @@ public sealed partial class ChannelEngineService
     /// <summary>
     /// Loops until cancellation or, with LoopPlaylist off, the end of the playlist. Cancellation
     /// ends quietly; any other error faults the first-item signal so StartAsync rethrows it, and is
-    /// logged. Cleanup mirrors the movie automation loop.
+    /// logged. Cleanup is shared with the movie automation loop.
     /// </summary>
     private async Task RunPlayoutLoopAsync(
         Channel channel,
@@ -206,35 +206,11 @@ public sealed partial class ChannelEngineService
         }
         finally
         {
-            await StopCurrentProcessAsync(channel.Id);
-            _bufferedOutputs.TryRemove(channel.Id, out _);
-            _onAirItems.TryRemove(channel.Id, out _);
-            if (_cancellations.TryRemove(channel.Id, out var cancellation))
+            await EndLoopAsync(channel, terminalError, () =>
             {
-                cancellation.Dispose();
-            }
-
-            _playoutTasks.TryRemove(channel.Id, out _);
-            bool manuallyStopped;
-            lock (_stopLock)
-            {
-                manuallyStopped = _manualStops.Contains(channel.Id);
-            }
-            if (!manuallyStopped)
-            {
-                await RunOnUiAsync(() =>
-                {
-                    ResetPlaylistStates(channel);
-                    channel.Status = terminalError is null ? "Stopped" : "Playout Error";
-                    channel.CurrentVideo = terminalError is null ? "Playlist finished" : "Playout error";
-                    channel.RemainingTime = "00:00:00";
-                });
-
-                if (terminalError is not null)
-                {
-                    ChannelExited?.Invoke(channel, terminalError);
-                }
-            }
+                ResetPlaylistStates(channel);
+                channel.CurrentVideo = terminalError is null ? "Playlist finished" : "Playout error";
+            });
         }
     }
 
