@@ -193,7 +193,8 @@ public sealed partial class ChannelEngineService
         bool keepFramesOnGpu = false,
         string? outputPixelFormat = null,
         bool audioOnly = false,
-        bool bufferedOutput = false)
+        bool bufferedOutput = false,
+        double sourceSeconds = 0)
     {
         var settings = channel.Encoder;
         var logoPath = channel.Overlay.LogoPath ?? string.Empty;
@@ -232,10 +233,15 @@ public sealed partial class ChannelEngineService
         // A buffered transport reads input at 1.45 times real time, while direct outputs read at
         // the native rate with -re.
         var realtimeInput = bufferedOutput ? "-readrate 1.45 " : "-re ";
+        // Generated sources (color background, silence) last as long as the rest of the item, so
+        // they end with it. An unknown length leaves them endless.
+        var generatedLength = sourceSeconds > 0
+            ? ":d=" + sourceSeconds.ToString("0.###", CultureInfo.InvariantCulture)
+            : string.Empty;
         string arguments;
         if (audioOnly)
         {
-            var color = $"color=c=0x101824:s={settings.Width}x{settings.Height}:r={settings.FramesPerSecond}";
+            var color = $"color=c=0x101824:s={settings.Width}x{settings.Height}:r={settings.FramesPerSecond}{generatedLength}";
             // Input 0 is a generated color background at the output size and frame rate, and input
             // 1 is the audio file. Both are paced, and any start offset applies to the file.
             arguments = $"{realtimeInput}-f lavfi -i {Quote(color)} {startOption}{realtimeInput}-i {Quote(item.FilePath)}";
@@ -438,7 +444,7 @@ public sealed partial class ChannelEngineService
         if (!hasAudio)
         {
             var layout = settings.AudioChannels == 1 ? "mono" : "stereo";
-            arguments += $" -f lavfi -i anullsrc=channel_layout={layout}:sample_rate={settings.AudioSampleRate}";
+            arguments += $" -f lavfi -i anullsrc=channel_layout={layout}:sample_rate={settings.AudioSampleRate}{generatedLength}";
         }
         var audioChannelCount = settings.AudioChannels == 1 ? 1 : 2;
         var audioLayout = audioChannelCount == 1 ? "mono" : "stereo";
@@ -507,8 +513,8 @@ public sealed partial class ChannelEngineService
         var durationLimit = stopAfterSeconds is > 0
             ? "-t " + stopAfterSeconds.Value.ToString("0.###", CultureInfo.InvariantCulture) + " "
             : string.Empty;
-        // The streams get PIDs 256 and 257 in a single program. -shortest ends audio-only encodes
-        // when the file ends, since the color background never stops on its own.
+        // The streams get PIDs 256 and 257 in a single program. -shortest stays for audio-only
+        // encodes; the color background and generated silence end with the item's probed length.
         arguments = string.Concat(
             "-hide_banner -loglevel info -stats_period 0.25 ",
             stopAfterSeconds is > 0 ? "-filter_complex_threads 2 " : string.Empty,

@@ -72,7 +72,8 @@ public sealed partial class ChannelEngineService
                 keepFramesOnGpu: attempt.KeepFramesOnGpu,
                 outputPixelFormat: attempt.OutputPixelFormat,
                 audioOnly: audioOnly,
-                bufferedOutput: transport is not null);
+                bufferedOutput: transport is not null,
+                sourceSeconds: (media?.Duration - offset)?.TotalSeconds ?? 0);
             await _logs.WriteAsync(channel.Name,
                 $"ENCODER TRY: {item.FileName} | {attempt.DisplayMode} | {attempt.Name}");
 

@@ -208,7 +208,7 @@ public partial class MainWindow : Window
     /// counts from it: port 9002 gives "Kanal 3". A returned port below 9000 gets the generic name.
     /// The port is set after the dialog closes, replacing whatever the created channel held.
     /// </summary>
-    private async void NewChannel_Click(object sender, RoutedEventArgs e) { var usedPorts=_viewModel.Channels.Select(channel=>channel.NetworkPort); var nextPort=ChannelPortServerService.GetNextAvailablePort(9000,usedPorts); var window = new NewChannelWindow(nextPort<9000 ? "Novi kanal" : $"Kanal {nextPort-8999}") { Owner = this }; if (window.ShowDialog() != true || window.CreatedChannel == null) return; var channel=window.CreatedChannel;channel.NetworkPort=nextPort; await _viewModel.AddChannelAsync(channel);RecalculateSchedule();RefreshStudioDashboard();RefreshInlinePreview(); }
+    private async void NewChannel_Click(object sender, RoutedEventArgs e) { var usedPorts=_viewModel.Channels.Select(channel=>channel.NetworkPort); var nextPort=ChannelPortServerService.GetNextAvailablePort(9000,usedPorts); var window = new NewChannelWindow(nextPort<9000 ? "Novi kanal" : $"Kanal {nextPort-8999}") { Owner = this }; if (window.ShowDialog() != true || window.CreatedChannel == null) return; var channel=window.CreatedChannel;channel.NetworkPort=nextPort; await _viewModel.AddChannelAsync(channel);await SyncChannelPortListenersAsync();RecalculateSchedule();RefreshStudioDashboard();RefreshInlinePreview(); }
     private void CreateChannel_Click(object s,RoutedEventArgs e)=>NewChannel_Click(s,e);
     private void EditChannel_Click(object s,RoutedEventArgs e)=>EditSelectedChannel(false);
     /// <summary>

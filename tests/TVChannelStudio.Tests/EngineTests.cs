@@ -38,6 +38,21 @@ public class EngineTests
         Assert.Contains("PLAYLIST FINISHED", logs.ReadChannelRecent(channel.Name));
     }
 
+    [Theory(Timeout = 60000)]
+    [InlineData("silent.mp4", false, true)]
+    [InlineData("tone.m4a", true, false)]
+    public async Task AnItemWithoutAudioOrWithoutVideoEndsAndThePlaylistGoesOn(string name, bool audio, bool video)
+    {
+        var logs = new LoggingService();
+        var engine = Engine(logs);
+        var channel = SmallChannel(TestMedia.Clip(name, 2, audio, video), TestMedia.Clip("after-" + name + ".mp4", 1));
+        var (played, _) = Watch(engine, 2);
+        await engine.StartAsync(channel, new AppSettings());
+        while (engine.IsRunning(channel.Id)) await Task.Delay(100);
+        Assert.Equal([name, "after-" + name + ".mp4"], played);
+        Assert.Contains("PLAYLIST FINISHED", logs.ReadChannelRecent(channel.Name));
+    }
+
     private static ChannelEngineService Engine(LoggingService logs) =>
         new(logs, id => Path.Combine(TestMedia.Root, $"live-{id:N}.txt"));
 

@@ -31,14 +31,15 @@ internal static class TestMedia
     }
 
     /// <summary>
-    /// A clip of test pattern and tone, 320x180 at 25 fps.
+    /// A clip of test pattern and tone, 320x180 at 25 fps, or tone alone without video.
     /// </summary>
-    public static string Clip(string name, double seconds, bool audio = true)
+    public static string Clip(string name, double seconds, bool audio = true, bool video = true)
     {
         var path = Path.Combine(Root, name);
-        var arguments = $"-hide_banner -loglevel error -y -f lavfi -i testsrc=size=320x180:rate=25:duration={seconds} "
+        var arguments = "-hide_banner -loglevel error -y "
+            + (video ? $"-f lavfi -i testsrc=size=320x180:rate=25:duration={seconds} " : string.Empty)
             + (audio ? $"-f lavfi -i sine=frequency=440:duration={seconds} " : string.Empty)
-            + $"-c:v libx264 -preset ultrafast -pix_fmt yuv420p {(audio ? "-c:a aac" : string.Empty)} \"{path}\"";
+            + (video ? "-c:v libx264 -preset ultrafast -pix_fmt yuv420p " : string.Empty) + $"{(audio ? "-c:a aac" : string.Empty)} \"{path}\"";
         using var process = Process.Start(new ProcessStartInfo("/usr/bin/ffmpeg", arguments) { RedirectStandardError = true })!;
         process.StandardError.ReadToEnd();
         process.WaitForExit();
