@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Media;
 
 namespace TVChannelStudio.App.Services;
@@ -49,12 +50,24 @@ public static class LocalizationService
     public static void Apply(Window window)
     {
         window.Title = T(window.Title);
-        TranslateElement(window);
+        if (window.IsLoaded)
+        {
+            TranslateElement(window);
+            return;
+        }
+
+        RoutedEventHandler? onLoaded = null;
+        onLoaded = (_, _) =>
+        {
+            window.Loaded -= onLoaded;
+            TranslateElement(window);
+        };
+        window.Loaded += onLoaded;
     }
 
     private static void TranslateElement(DependencyObject parent)
     {
-        if (parent is TextBlock text && !string.IsNullOrEmpty(text.Text))
+        if (parent is TextBlock text && !string.IsNullOrEmpty(text.Text) && !BindingOperations.IsDataBound(text, TextBlock.TextProperty))
         {
             text.Text = T(text.Text);
         }
