@@ -82,6 +82,8 @@ public static class AppUpdateService
 
             if (!actual.Equals(expected, StringComparison.OrdinalIgnoreCase))
             {
+                // Closed first, so the file can be deleted.
+                await verifyStream.DisposeAsync();
                 File.Delete(destination);
                 throw new InvalidDataException("The downloaded installer failed SHA256 verification.");
             }

@@ -437,10 +437,10 @@ public sealed partial class ChannelEngineService
                 + boxCenterFromBottom + "-text_h)/2[v]";
         }
         // Media without audio receives generated silence so the output always carries an audio track.
-        var audioInputIndex = hasAudio ? (audioOnly ? 1 : 0) : hasLogo ? 2 : 1;
+        var audioInputIndex = (audioOnly ? 1 : 0) + (hasAudio ? 0 : hasLogo ? 2 : 1);
         // The audio label index follows the input order. A video file's own audio is input 0 and
-        // an audio-only file is input 1. Generated silence is added last, as input 1, or input 2
-        // after a logo.
+        // an audio-only file is input 1. Generated silence is added last, after the file, the
+        // color background of an audio-only item and the logo.
         if (!hasAudio)
         {
             var layout = settings.AudioChannels == 1 ? "mono" : "stereo";
@@ -570,6 +570,8 @@ public sealed partial class ChannelEngineService
                 };
                 probe.Start();
                 using var probeTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(12));
+                // A probe still running at the timeout is killed, so it does not outlive the check.
+                using var killOnTimeout = probeTimeout.Token.Register(() => { try { probe.Kill(true); } catch { } });
                 var outputTask = probe.StandardOutput.ReadToEndAsync(probeTimeout.Token);
                 await probe.WaitForExitAsync(probeTimeout.Token);
                 var output = await outputTask;
@@ -609,6 +611,7 @@ public sealed partial class ChannelEngineService
             };
             probe.Start();
             using var probeTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(12));
+            using var killOnTimeout = probeTimeout.Token.Register(() => { try { probe.Kill(true); } catch { } });
             var outputTask = probe.StandardError.ReadToEndAsync(probeTimeout.Token);
             await probe.WaitForExitAsync(probeTimeout.Token);
             var output = await outputTask;

@@ -855,11 +855,14 @@ public static class ChannelPortServerService
                 if (!serverToken.IsCancellationRequested && !state.Clients.IsEmpty)
                 {
                     var error = await errorTask;
-                    Errors[state.ChannelId] = string.IsNullOrWhiteSpace(error)
+                    // Logged from a local, because a connecting viewer's handler may clear the
+                    // error at any time.
+                    var message = string.IsNullOrWhiteSpace(error)
                         ? "MPEG-TS relay stopped; reconnecting automatically."
                         : "MPEG-TS relay stopped; reconnecting automatically. " +
                           error.Trim();
-                    Log(state, "RELAY RESTART: " + Errors[state.ChannelId]);
+                    Errors[state.ChannelId] = message;
+                    Log(state, "RELAY RESTART: " + message);
                 }
                 else
                 {
@@ -878,9 +881,9 @@ public static class ChannelPortServerService
             {
                 // Any other failure, such as lost packet alignment or a read timeout, is recorded
                 // and the relay restarts after the backoff.
-                Errors[state.ChannelId] = "MPEG-TS relay error; reconnecting automatically. " +
-                                          ex.Message;
-                Log(state, "RELAY RESTART: " + Errors[state.ChannelId]);
+                var message = "MPEG-TS relay error; reconnecting automatically. " + ex.Message;
+                Errors[state.ChannelId] = message;
+                Log(state, "RELAY RESTART: " + message);
             }
             finally
             {

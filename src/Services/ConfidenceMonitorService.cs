@@ -23,7 +23,11 @@ public sealed class ConfidenceMonitorService : IDisposable
     /// the values are those of the channel's stream.
     /// </summary>
     private static readonly Regex VideoRegex = new("Video:(?!\\s*wrapped_avframe).*?(\\d{2,5})x(\\d{2,5}).*?(\\d+(?:\\.\\d+)?) fps", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-    private static readonly Regex BitrateRegex = new("bitrate:\\s*(\\d+(?:\\.\\d+)?)kbits/s", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    /// <summary>
+    /// Reads "bitrate: 1234 kb/s" from the input header and "bitrate= 1234.5kbits/s" from progress
+    /// lines.
+    /// </summary>
+    private static readonly Regex BitrateRegex = new("bitrate[:=]\\s*(\\d+(?:\\.\\d+)?)\\s*kb(?:its)?/s", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     /// <summary>
     /// "fps=" appears in the periodic progress lines that -stats_period 1 asks for, so a match
     /// means frames are still being decoded.
@@ -62,7 +66,10 @@ public sealed class ConfidenceMonitorService : IDisposable
         if (string.IsNullOrWhiteSpace(ffmpegPath) || !File.Exists(ffmpegPath)) return;
         // The previous run's values are dropped, and the placeholder warning stays until parsed
         // lines replace it.
-        lock (_sync) _metrics = new ConfidenceMetrics { Warning = "Connecting to confidence monitor" };
+        // The handlers below write only while this run's metrics object is the current one, so a
+        // killed earlier run's late lines and exit cannot reach a newer run.
+        var metrics = new ConfidenceMetrics { Warning = "Connecting to confidence monitor" };
+        lock (_sync) _metrics = metrics;
         // Each argument is passed on its own, so quotes or spaces in the input URL need no
         // escaping. Video: 5 fps, 640 wide, frozen if nearly unchanged (-55dB) for 4 s. Audio:
         // astats resets every 12 frames, ametadata=print logs per-channel keys, silence is below
@@ -83,19 +90,20 @@ public sealed class ConfidenceMonitorService : IDisposable
             StartInfo = startInfo,
             EnableRaisingEvents = true
         };
-        process.ErrorDataReceived += (_, e) => { if (!string.IsNullOrWhiteSpace(e.Data)) ParseLine(e.Data); };
-        process.OutputDataReceived += (_, e) => { if (!string.IsNullOrWhiteSpace(e.Data)) ParseLine(e.Data); };
-        process.Exited += (_, _) => { lock (_sync) { _metrics.VideoActive = false; _metrics.AudioActive = false; _metrics.Warning = "Confidence monitor stopped"; } };
+        process.ErrorDataReceived += (_, e) => { if (!string.IsNullOrWhiteSpace(e.Data)) ParseLine(e.Data, metrics); };
+        process.OutputDataReceived += (_, e) => { if (!string.IsNullOrWhiteSpace(e.Data)) ParseLine(e.Data, metrics); };
+        process.Exited += (_, _) => { lock (_sync) { metrics.VideoActive = false; metrics.AudioActive = false; metrics.Warning = "Confidence monitor stopped"; } };
         // _process is set only after the start and both reads succeed. On failure the process is
-        // disposed and _process stays null, because Stop already cleared it.
+        // disposed, _process stays null, because Stop already cleared it, and the warning tells why.
         try { process.Start(); process.BeginErrorReadLine(); process.BeginOutputReadLine(); _process = process; }
-        catch { process.Dispose(); }
+        catch (Exception ex) { process.Dispose(); lock (_sync) metrics.Warning = "Confidence monitor stopped: " + ex.Message; }
     }
 
-    private void ParseLine(string line)
+    private void ParseLine(string line, ConfidenceMetrics run)
     {
         lock (_sync)
         {
+            if (!ReferenceEquals(run, _metrics)) return;
             var now = DateTime.UtcNow;
             var m = VideoRegex.Match(line);
             if (m.Success)

@@ -79,6 +79,8 @@ public sealed class SchedulerService
 
             var key = BuildKey(channel, item, occurrence);
             if (_executed.ContainsKey(key) || !_inProgress.TryAdd(key, 0)) continue;
+            // Checked again after the reservation, so a completion that landed in between is seen.
+            if (_executed.ContainsKey(key)) { _inProgress.TryRemove(key, out _); continue; }
             yield return new ScheduledOccurrence(item, occurrence, key);
         }
     }

@@ -307,6 +307,13 @@ public partial class ChannelEditorWindow : Window
             AutomationNextStartText.Text = waitingContent.NextStart;
             AutomationCountdownText.Text = waitingContent.Countdown;
         }
+        else
+        {
+            // A movie whose length is unknown has no next start, so an earlier movie's is cleared.
+            AutomationNextStartText.Text = "--:--";
+            AutomationCountdownText.Text = "--:--:--";
+            _movieAutomationNextStart = null;
+        }
     }
 
     private void EnsureMovieAutomationTimer()

@@ -51,12 +51,17 @@ public partial class LogsWindow : Window
 
             if (!string.Equals(LogText.Text, displayText, StringComparison.Ordinal))
             {
-                var wasAtBottom = LogText.VerticalOffset >= Math.Max(0, LogText.ExtentHeight - LogText.ViewportHeight - 2);
+                var offset = LogText.VerticalOffset;
+                var wasAtBottom = offset >= Math.Max(0, LogText.ExtentHeight - LogText.ViewportHeight - 2);
                 LogText.Text = displayText;
                 if (!preserveScrollWhenPossible || wasAtBottom)
                 {
                     LogText.CaretIndex = LogText.Text.Length;
                     LogText.ScrollToEnd();
+                }
+                else
+                {
+                    LogText.ScrollToVerticalOffset(offset);
                 }
             }
 

@@ -154,7 +154,8 @@ public partial class MainWindow : Window
         _licenseValidationTimer.Start();
         // Channels whose NetworkPort is in this set are resumed whatever the settings say.
         var resumePorts=ConsumeStudioResumePorts();
-        foreach(var channel in _viewModel.Channels)
+        // A snapshot, because channels can be added or deleted while a start is awaited.
+        foreach(var channel in _viewModel.Channels.ToList())
         {
             var resumed=resumePorts.Contains(channel.NetworkPort);
             // With AutoStartChannels on, a channel with a PlannedStart is skipped, and so is one
@@ -1150,9 +1151,11 @@ public partial class MainWindow : Window
         // when no row is on air. For A B C D E with C on air the target is 3, so selecting E gives
         // A B C E D.
         var currentIndex = channel.Playlist.FirstOrDefault(i => i.ProgressText == "ON AIR") is { } current ? channel.Playlist.IndexOf(current) + 1 : 0;
+        // Each selected row above the target moves it up by one once removed. For A B C with C on
+        // air and B selected, 3 becomes 2, giving A C B.
+        currentIndex -= selected.Count(item => channel.Playlist.IndexOf(item) < currentIndex);
         foreach (var item in selected) channel.Playlist.Remove(item);
-        // The clamp keeps the index valid after removal shortens the list. For A B C with C on air
-        // and B selected, 3 becomes 2, giving A C B.
+        // The clamp keeps the index within the shortened list.
         currentIndex = Math.Min(currentIndex, channel.Playlist.Count);
         foreach (var item in selected) channel.Playlist.Insert(currentIndex++, item);
         Renumber(channel); RecalculateSchedule(); await _viewModel.SaveAsync(); UpdatePlaylistSummary();

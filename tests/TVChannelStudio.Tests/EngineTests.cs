@@ -164,6 +164,14 @@ public class EngineTests
     }
 
     [Fact(Timeout = 60000)]
+    public async Task TheConfidenceMonitorReadsTheBitrateOfItsInput()
+    {
+        using var monitor = new ConfidenceMonitorService();
+        monitor.Start(BundledFfmpegPaths.FfmpegPath, TestMedia.Clip("bitrate.mp4", 2));
+        while (monitor.Snapshot().BitrateKbps == 0) await Task.Delay(100);
+    }
+
+    [Fact(Timeout = 60000)]
     public async Task LiveTextAppliedWhileRunningReachesTheTickerFile()
     {
         var engine = new ChannelEngineService(new LoggingService());
