@@ -66,8 +66,8 @@ public sealed class ConfidenceMonitorService : IDisposable
         if (string.IsNullOrWhiteSpace(ffmpegPath) || !File.Exists(ffmpegPath)) return;
         // The previous run's values are dropped, and the placeholder warning stays until parsed
         // lines replace it.
-        // The handlers below write only while this run's metrics object is the current one, so a
-        // killed earlier run's late lines and exit cannot reach a newer run.
+        // The handlers below write to this run's own metrics object, ParseLine only while it is the
+        // current one, so a killed earlier run's late lines and exit cannot reach a newer run.
         var metrics = new ConfidenceMetrics { Warning = "Connecting to confidence monitor" };
         lock (_sync) _metrics = metrics;
         // Each argument is passed on its own, so quotes or spaces in the input URL need no

@@ -1153,7 +1153,7 @@ public partial class MainWindow : Window
         var currentIndex = channel.Playlist.FirstOrDefault(i => i.ProgressText == "ON AIR") is { } current ? channel.Playlist.IndexOf(current) + 1 : 0;
         // Each selected row above the target moves it up by one once removed. For A B C with C on
         // air and B selected, 3 becomes 2, giving A C B.
-        currentIndex -= selected.Count(item => channel.Playlist.IndexOf(item) < currentIndex);
+        currentIndex -= channel.Playlist.Take(currentIndex).Count(selected.Contains);
         foreach (var item in selected) channel.Playlist.Remove(item);
         // The clamp keeps the index within the shortened list.
         currentIndex = Math.Min(currentIndex, channel.Playlist.Count);
