@@ -478,10 +478,10 @@ public sealed partial class ChannelEngineService
                 if (IsProgressLine(e.Data))
                 {
                     _lastEncoderActivity[channel.Id] = DateTime.UtcNow;
-                    var token = e.Data.TrimStart();
+                    var trimmedLine = e.Data.TrimStart();
                     // Only a 'frame=' line with a number above 0 completes startup; lines with
                     // just 'time=' count as activity but not as a frame.
-                    if (token.StartsWith("frame=", StringComparison.Ordinal) && int.TryParse(token[6..].TrimStart().Split(' ', 2)[0], out var frame) && frame > 0) firstFrame.TrySetResult();
+                    if (trimmedLine.StartsWith("frame=", StringComparison.Ordinal) && int.TryParse(trimmedLine[6..].TrimStart().Split(' ', 2)[0], out var frame) && frame > 0) firstFrame.TrySetResult();
                     return;
                 }
                 _ = SafeLogAsync(channel.Name, e.Data);
