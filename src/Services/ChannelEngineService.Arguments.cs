@@ -414,16 +414,16 @@ public sealed partial class ChannelEngineService
             var tickerPath = testTickerPath ?? _liveTextPath(channel.Id);
             // The ticker is appended after the existing chain by renaming its final [v] label to
             // [pre] and ending the drawtext with a new [v] label.
-            var tickerOutputLabel = video.LastIndexOf("[v]", StringComparison.Ordinal);
-            if (tickerOutputLabel >= 0)
+            var outputLabelIndex = video.LastIndexOf("[v]", StringComparison.Ordinal);
+            if (outputLabelIndex >= 0)
             {
-                video = video.Remove(tickerOutputLabel, 3) + "[pre]";
+                video = video.Remove(outputLabelIndex, 3) + "[pre]";
             }
             var color = NormalizeFfmpegColor(channel.Overlay.TickerFontColor);
             var fontSize = Math.Clamp(channel.Overlay.TickerFontSize, 20, 64);
             // The band height is the font size plus 36, clamped to 64–104. Size 32 gives 68, so y
             // = h-68+(68-text_h)/2, which centers the text in a 68-pixel band at the bottom.
-            var boxCenterFromBottom = Math.Clamp(fontSize + 36, 64, 104);
+            var bandHeight = Math.Clamp(fontSize + 36, 64, 104);
             var fontfile = ResolveTickerFontFile(channel.Overlay.TickerFontFamily);
             var fontfilePart = string.IsNullOrWhiteSpace(fontfile) ? string.Empty : "fontfile='" + EscapeFilterPath(fontfile) + "':";
             // x = w-mod(t*speed, w+tw) moves the text right to left by the speed in pixels per
@@ -433,8 +433,8 @@ public sealed partial class ChannelEngineService
                 + "fontcolor=" + color + ":borderw=2:bordercolor=black@0.55:"
                 + "box=1:boxcolor=black@0.62:boxborderw=14:fontsize=" + fontSize + ":"
                 + "x=w-mod(t*" + channel.Overlay.TickerSpeed + "\\,w+tw"
-                + "):y=h-" + boxCenterFromBottom + "+("
-                + boxCenterFromBottom + "-text_h)/2[v]";
+                + "):y=h-" + bandHeight + "+("
+                + bandHeight + "-text_h)/2[v]";
         }
         // Media without audio receives generated silence so the output always carries an audio track.
         var audioInputIndex = (audioOnly ? 1 : 0) + (hasAudio ? 0 : hasLogo ? 2 : 1);

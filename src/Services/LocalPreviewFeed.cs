@@ -125,8 +125,8 @@ internal sealed class LocalPreviewFeed
         for (var offset = 0; offset + 188 <= datagram.Length; offset += 188)
         {
             if (datagram[offset] != 0x47 || (datagram[offset + 1] & 0x5F) != 0x41 || datagram[offset + 2] != 0) continue;
-            var adaptation = (datagram[offset + 3] & 0x20) != 0 && datagram[offset + 4] > 0 && (datagram[offset + 5] & 0x40) != 0;
-            if (adaptation) return true;
+            var randomAccess = (datagram[offset + 3] & 0x20) != 0 && datagram[offset + 4] > 0 && (datagram[offset + 5] & 0x40) != 0;
+            if (randomAccess) return true;
         }
         return false;
     }

@@ -162,7 +162,7 @@ public sealed class LoggingService
             .Where(File.Exists)
             .OrderByDescending(File.GetLastWriteTimeUtc)
             .ToList();
-        var builder = new List<string>();
+        var chunks = new List<string>();
         var remaining = maxChars;
 
         foreach (var file in ordered)
@@ -180,7 +180,7 @@ public sealed class LoggingService
                 // Trimming keeps the end of the chunk, because the newest lines are there.
                 if (chunk.Length > remaining) chunk = chunk[^remaining..];
 
-                builder.Add(chunk);
+                chunks.Add(chunk);
                 remaining -= chunk.Length;
                 // Room is kept for the separator that Join will insert before the next chunk; if
                 // it does not fit, reading stops.
@@ -193,21 +193,21 @@ public sealed class LoggingService
                 // stays visible.
                 var message = $"--- {Path.GetFileName(file)} ---{Environment.NewLine}[Log temporarily unavailable: {ex.Message}]";
                 if (message.Length > remaining) message = message[^remaining..];
-                builder.Add(message);
+                chunks.Add(message);
                 remaining -= message.Length;
             }
             catch (UnauthorizedAccessException ex)
             {
                 var message = $"--- {Path.GetFileName(file)} ---{Environment.NewLine}[Log access unavailable: {ex.Message}]";
                 if (message.Length > remaining) message = message[^remaining..];
-                builder.Add(message);
+                chunks.Add(message);
                 remaining -= message.Length;
             }
         }
 
         // Reversing puts the oldest chunk first and the newest at the end. The final trim keeps
         // only the last maxChars characters.
-        var combined = string.Join(separator, builder.AsEnumerable().Reverse());
+        var combined = string.Join(separator, chunks.AsEnumerable().Reverse());
         return combined.Length <= maxChars ? combined : combined[^maxChars..];
     }
 

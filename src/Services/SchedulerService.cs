@@ -103,10 +103,10 @@ public sealed class SchedulerService
     private void Cleanup(DateTime now)
     {
         // Scheduler keys end with yyyyMMddHHmm, so an ordinal comparison of that suffix orders them by time.
-        var currentPrefix = now.AddDays(-7).ToString("yyyyMMddHHmm");
+        var cutoff = now.AddDays(-7).ToString("yyyyMMddHHmm");
         // At most 250 keys are removed from each set per call; the rest go on later calls.
-        foreach (var key in _executed.Keys.Where(k => string.CompareOrdinal(k[^12..], currentPrefix) < 0).Take(250).ToList()) _executed.TryRemove(key, out _);
-        foreach (var key in _inProgress.Keys.Where(k => string.CompareOrdinal(k[^12..], currentPrefix) < 0).Take(250).ToList()) _inProgress.TryRemove(key, out _);
+        foreach (var key in _executed.Keys.Where(k => string.CompareOrdinal(k[^12..], cutoff) < 0).Take(250).ToList()) _executed.TryRemove(key, out _);
+        foreach (var key in _inProgress.Keys.Where(k => string.CompareOrdinal(k[^12..], cutoff) < 0).Take(250).ToList()) _inProgress.TryRemove(key, out _);
     }
 
     /// <summary>

@@ -85,16 +85,16 @@ public partial class ChannelScheduleWindow : Window
         var now = DateTime.Now;
         if (_channel.MovieAutomation.Enabled)
         {
-            var a = _channel.MovieAutomation;
+            var automation = _channel.MovieAutomation;
             // Asks for enough cycles to cover a day. A 90 min interval gives 2 + ceil(1440/90) =
             // 18 rows; intervals below 30 count as 30, so the maximum is 50.
-            var count = 2 + (int)Math.Ceiling(1_440d / Math.Max(30, a.RepeatIntervalMinutes));
-            var nextMovie = MovieAutomationService.GetNextMovieStart(a, now);
+            var count = 2 + (int)Math.Ceiling(1_440d / Math.Max(30, automation.RepeatIntervalMinutes));
+            var nextMovie = MovieAutomationService.GetNextMovieStart(automation, now);
             NowAndNext.Text = $"Filmski ciklus · {_channel.CurrentVideo}" +
                 $"     |     Sledeći film · {nextMovie:dd.MM. HH:mm}";
             // Keeps rows that start within 24 h and are either upcoming or currently playing, so a
             // cycle that began earlier still shows.
-            TimelineGrid.ItemsSource = MovieAutomationService.BuildSchedule(a, now, count)
+            TimelineGrid.ItemsSource = MovieAutomationService.BuildSchedule(automation, now, count)
                 .Where(row => row.StartTime < now.AddHours(24)
                     && (row.StartTime >= now || row.Status is "Playing" or "On air")).Select(row => new
                 {

@@ -383,7 +383,7 @@ public partial class MainWindow : Window
     {
         // A channel with configured movie automation opens its automation settings instead of the
         // file picker.
-        var c=_viewModel.SelectedChannel;if(c==null){MessageBox.Show("Create or select a channel first.");return;} if(IsConfiguredMovieAutomation(c)){OpenChannelAutomation(c,this);return;} var d=new Microsoft.Win32.OpenFileDialog{Title="Select video files",Multiselect=true,Filter="Media files|*.mp4;*.mkv;*.mov;*.avi;*.ts;*.m2ts;*.webm;*.mp3;*.m4a;*.wav;*.flac;*.aac;*.ogg;*.opus|All files|*.*"};if(d.ShowDialog()!=true)return;await AddStudioFilesAsync(c,d.FileNames);
+        var c=_viewModel.SelectedChannel;if(c==null){MessageBox.Show("Create or select a channel first.");return;} if(IsConfiguredMovieAutomation(c)){OpenChannelAutomation(c,this);return;} var dialog=new Microsoft.Win32.OpenFileDialog{Title="Select video files",Multiselect=true,Filter="Media files|*.mp4;*.mkv;*.mov;*.avi;*.ts;*.m2ts;*.webm;*.mp3;*.m4a;*.wav;*.flac;*.aac;*.ogg;*.opus|All files|*.*"};if(dialog.ShowDialog()!=true)return;await AddStudioFilesAsync(c,dialog.FileNames);
     }
 
     /// <summary>
@@ -1150,14 +1150,14 @@ public partial class MainWindow : Window
         // The row after the one whose ProgressText is "ON AIR" is the target, and the top is used
         // when no row is on air. For A B C D E with C on air the target is 3, so selecting E gives
         // A B C E D.
-        var currentIndex = channel.Playlist.FirstOrDefault(i => i.ProgressText == "ON AIR") is { } current ? channel.Playlist.IndexOf(current) + 1 : 0;
+        var insertAt = channel.Playlist.FirstOrDefault(i => i.ProgressText == "ON AIR") is { } current ? channel.Playlist.IndexOf(current) + 1 : 0;
         // Each selected row above the target moves it up by one once removed. For A B C with C on
         // air and B selected, 3 becomes 2, giving A C B.
-        currentIndex -= channel.Playlist.Take(currentIndex).Count(selected.Contains);
+        insertAt -= channel.Playlist.Take(insertAt).Count(selected.Contains);
         foreach (var item in selected) channel.Playlist.Remove(item);
         // The clamp keeps the index within the shortened list.
-        currentIndex = Math.Min(currentIndex, channel.Playlist.Count);
-        foreach (var item in selected) channel.Playlist.Insert(currentIndex++, item);
+        insertAt = Math.Min(insertAt, channel.Playlist.Count);
+        foreach (var item in selected) channel.Playlist.Insert(insertAt++, item);
         Renumber(channel); RecalculateSchedule(); await _viewModel.SaveAsync(); UpdatePlaylistSummary();
     }
     private async void ValidatePlaylist_Click(object sender, RoutedEventArgs e)

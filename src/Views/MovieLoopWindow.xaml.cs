@@ -54,28 +54,28 @@ public partial class MovieLoopWindow : Window
         InitializeComponent();
 
         channel.EnsureMovieAutomation();
-        var item = channel.MovieAutomation;
+        var automation = channel.MovieAutomation;
         // Without a stored anchor, the first start defaults to one minute from now.
-        var start = item.AnchorStartLocal ?? DateTime.Now.AddMinutes(1);
+        var start = automation.AnchorStartLocal ?? DateTime.Now.AddMinutes(1);
 
         HeaderText.Text = $"Filmska automatizacija · {channel.Name}";
-        LoopEnabled.IsChecked = item.Enabled;
-        FilmPath.Text = item.MovieFilePath;
-        FilmTitle.Text = item.Title;
+        LoopEnabled.IsChecked = automation.Enabled;
+        FilmPath.Text = automation.MovieFilePath;
+        FilmTitle.Text = automation.Title;
         FirstDate.SelectedDate = start.Date;
         FirstTime.Text = start.ToString("HH:mm:ss");
-        RepeatMinutes.Text = item.RepeatIntervalMinutes.ToString();
-        UsePoster.IsChecked = item.AutoPoster;
-        WaitingScreen.IsChecked = item.WaitingScreenEnabled;
-        ShowCountdown.IsChecked = item.CountdownEnabled;
+        RepeatMinutes.Text = automation.RepeatIntervalMinutes.ToString();
+        UsePoster.IsChecked = automation.AutoPoster;
+        WaitingScreen.IsChecked = automation.WaitingScreenEnabled;
+        ShowCountdown.IsChecked = automation.CountdownEnabled;
         // Shown as on only when the planned start equals the anchor, the same test Save_Click uses
         // to decide whether to clear the planned start.
         AutoStartFilmChannel.IsChecked =
             channel.PlannedStart.HasValue &&
-            item.AnchorStartLocal.HasValue &&
-            channel.PlannedStart.Value == item.AnchorStartLocal.Value;
-        _duration = item.DurationSeconds;
-        _poster = item.PreviewImagePath;
+            automation.AnchorStartLocal.HasValue &&
+            channel.PlannedStart.Value == automation.AnchorStartLocal.Value;
+        _duration = automation.DurationSeconds;
+        _poster = automation.PreviewImagePath;
         DisplayPoster();
         UpdateFilmButtons();
 

@@ -80,7 +80,7 @@ public partial class NewChannelWindow : Window
             return;
         }
 
-        var originalUrl = OutputUrlTextBox.Text;
+        var originalPortText = OutputUrlTextBox.Text;
         OutputUrlTextBox.Text = string.Empty;
         Create_Click(sender, e);
         if (CreatedChannel != null && DialogResult == true)
@@ -91,7 +91,7 @@ public partial class NewChannelWindow : Window
         }
         else
         {
-            OutputUrlTextBox.Text = originalUrl;
+            OutputUrlTextBox.Text = originalPortText;
         }
     }
 

@@ -119,7 +119,7 @@ public partial class SettingsWindow : Window
         var ffmpeg = BundledFfmpegPaths.FfmpegPath;
         FfmpegService.ClearCapabilityCache(ffmpeg);
         var result = await new FfmpegService().CheckAsync(ffmpeg);
-        TestResultText.Text = result.Item2;
+        TestResultText.Text = result.Message;
     }
 
     private async void Save_Click(object sender, RoutedEventArgs e)
