@@ -1155,8 +1155,6 @@ public partial class MainWindow : Window
         // air and B selected, 3 becomes 2, giving A C B.
         insertAt -= channel.Playlist.Take(insertAt).Count(selected.Contains);
         foreach (var item in selected) channel.Playlist.Remove(item);
-        // The clamp keeps the index within the shortened list.
-        insertAt = Math.Min(insertAt, channel.Playlist.Count);
         foreach (var item in selected) channel.Playlist.Insert(insertAt++, item);
         Renumber(channel); RecalculateSchedule(); await _viewModel.SaveAsync(); UpdatePlaylistSummary();
     }
